@@ -40,14 +40,14 @@ class Program
 
     public static void Execute()
     {
+        // Cria a requisição web a partir da URL
+        HttpWebRequest request = CreateWebRequest();
+
         // Remove os protocolos de segurança se configurado
         RemoveSecurityProtocols();
 
          // Configurar protocolos de segurança se necessário
         AddSecurityProtocols();
-
-        // Cria a requisição web a partir da URL
-        HttpWebRequest request = CreateWebRequest();
 
         XmlDocument soapEnvelopeXml = new XmlDocument();
         soapEnvelopeXml.Load("SOAP_request.xml");

@@ -43,11 +43,11 @@ class Program
 
     public static void Execute()
     {
+        /* Populando o objeto WebRequest */
+        HttpWebRequest request = CreateWebRequest();
         RemoveSecurityProtocols();
         AddSecurityProtocols();
 
-        /* Populando o objeto WebRequest */
-        HttpWebRequest request = CreateWebRequest();
         /* Criar XMLDocument para o objeto soapEnvelopeXml armazenar o conteudo */
         XmlDocument soapEnvelopeXml = new XmlDocument();
 
