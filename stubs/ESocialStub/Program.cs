@@ -96,7 +96,7 @@ async Task Answer(HttpContext context, Func<XElement, (string, XElement)> operat
     if (context.Request.Headers["SOAPAction"].ToString().Trim('"') == soapAction)
     {
         (cdResposta, XElement result) = operation(envelope);
-        body = new XElement(servico + (nome + "Response"), new XElement(servico + (nome + "Result"), result));
+        body = new XElement(servico + (nome + "Response"), new XElement(servico + (nome + "Result"), new XElement(result.Name.Namespace + "eSocial", result)));
     }
     else
     {
@@ -119,13 +119,13 @@ async Task Answer(HttpContext context, Func<XElement, (string, XElement)> operat
     if (eventos.Length == 0)
     {
         retorno.Add(Status(r, "401", "Lote Incorreto - Erro preenchimento."));
-        return ("401", new XElement(r + "eSocial", retorno));
+        return ("401", retorno);
     }
     string protocolo = $"1.2.{DateTime.Now:yyyyMMdd}.{Interlocked.Increment(ref protocolos)}";
     lotes[protocolo] = eventos.Select(evento => ((string)evento.Attribute("Id"), $"1.2.{Interlocked.Increment(ref recibos):D19}")).ToArray();
     retorno.Add(Status(r, "201", "Lote Recebido com Sucesso."),
         new XElement(r + "dadosRecepcaoLote", new XElement(r + "dhRecepcao", DateTime.Now.ToString("s")), new XElement(r + "protocoloEnvio", protocolo)));
-    return ("201", new XElement(r + "eSocial", retorno));
+    return ("201", retorno);
 }
 
 (string, XElement) ConsultarLoteEventos(XElement envelope)
@@ -137,12 +137,12 @@ async Task Answer(HttpContext context, Func<XElement, (string, XElement)> operat
     {
         retorno.Add(Status(r, "501", "Solicitação de consulta incorreta - Erro preenchimento.",
             new XElement(r + "ocorrencias", new XElement(r + "ocorrencia", new XElement(r + "codigo", "748"), new XElement(r + "descricao", "O protocolo informado é inválido.")))));
-        return ("501", new XElement(r + "eSocial", retorno));
+        return ("501", retorno);
     }
     retorno.Add(Status(r, "201", "Lote processado com sucesso."), new XElement(r + "dadosRecepcaoLote", new XElement(r + "protocoloEnvio", protocolo)),
         new XElement(r + "retornoEventos", eventos.Select(evento => new XElement(r + "evento", new XAttribute("Id", evento.Id),
             new XElement(r + "retornoEvento", new XElement(r + "processamento", new XElement(r + "cdResposta", "201")), new XElement(r + "recibo", new XElement(r + "nrRecibo", evento.Recibo)))))));
-    return ("201", new XElement(r + "eSocial", retorno));
+    return ("201", retorno);
 }
 
 static IEnumerable<XElement> Find(XElement root, string localName) => root.Descendants().Where(element => element.Name.LocalName == localName);
