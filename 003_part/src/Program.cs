@@ -50,8 +50,8 @@ class Program
         AddSecurityProtocols();
 
         XmlDocument soapEnvelopeXml = new XmlDocument();
-        soapEnvelopeXml.Load("SOAP_request.xml");
         soapEnvelopeXml.PreserveWhitespace = true;
+        soapEnvelopeXml.Load("SOAP_request.xml");
         try
         {
              // Apaga o arquivo de retorno se existir

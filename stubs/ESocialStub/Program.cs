@@ -11,9 +11,11 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml;
 using System.Xml.Linq;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Connections.Features;
@@ -35,7 +37,7 @@ certificateRequest.CertificateExtensions.Add(hostNames.Build());
 X509Certificate2 certificate = certificateRequest.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
 File.WriteAllText("esocial-stub.pem", certificate.ExportCertificatePem());
 
-// Lotes recebidos: protocolo -> eventos (Id, recibo)
+// Lotes recebidos: protocolo -> eventos (Id, recibo; sem recibo quando a assinatura do evento não confere)
 var lotes = new ConcurrentDictionary<string, (string Id, string Recibo)[]>();
 int protocolos = 0, recibos = 0;
 
@@ -90,7 +92,7 @@ async Task Answer(HttpContext context, Func<XElement, (string, XElement)> operat
     XNamespace soap = "http://schemas.xmlsoap.org/soap/envelope/";
     XNamespace servico = soapAction.Remove(soapAction.LastIndexOf("/Servico"));
     string nome = soapAction.Substring(soapAction.LastIndexOf('/') + 1);
-    XElement envelope = await XElement.LoadAsync(context.Request.Body, LoadOptions.None, context.RequestAborted);
+    XElement envelope = await XElement.LoadAsync(context.Request.Body, LoadOptions.PreserveWhitespace, context.RequestAborted);
     string cdResposta;
     XElement body;
     if (context.Request.Headers["SOAPAction"].ToString().Trim('"') == soapAction)
@@ -122,7 +124,7 @@ async Task Answer(HttpContext context, Func<XElement, (string, XElement)> operat
         return ("401", retorno);
     }
     string protocolo = $"1.2.{DateTime.Now:yyyyMMdd}.{Interlocked.Increment(ref protocolos)}";
-    lotes[protocolo] = eventos.Select(evento => ((string)evento.Attribute("Id"), $"1.2.{Interlocked.Increment(ref recibos):D19}")).ToArray();
+    lotes[protocolo] = eventos.Select(evento => ((string)evento.Attribute("Id"), Assinado(evento) ? $"1.2.{Interlocked.Increment(ref recibos):D19}" : null)).ToArray();
     retorno.Add(Status(r, "201", "Lote Recebido com Sucesso."),
         new XElement(r + "dadosRecepcaoLote", new XElement(r + "dhRecepcao", DateTime.Now.ToString("s")), new XElement(r + "protocoloEnvio", protocolo)));
     return ("201", retorno);
@@ -141,8 +143,23 @@ async Task Answer(HttpContext context, Func<XElement, (string, XElement)> operat
     }
     retorno.Add(Status(r, "201", "Lote processado com sucesso."), new XElement(r + "dadosRecepcaoLote", new XElement(r + "protocoloEnvio", protocolo)),
         new XElement(r + "retornoEventos", eventos.Select(evento => new XElement(r + "evento", new XAttribute("Id", evento.Id),
-            new XElement(r + "retornoEvento", new XElement(r + "processamento", new XElement(r + "cdResposta", "201")), new XElement(r + "recibo", new XElement(r + "nrRecibo", evento.Recibo)))))));
+            new XElement(r + "retornoEvento", evento.Recibo == null
+                ? new XElement(r + "processamento", new XElement(r + "cdResposta", "401"), new XElement(r + "descResposta", "Assinatura do evento inválida."))
+                : new XElement(r + "processamento", new XElement(r + "cdResposta", "201")), evento.Recibo == null ? null : new XElement(r + "recibo", new XElement(r + "nrRecibo", evento.Recibo)))))));
     return ("201", retorno);
+}
+
+// Confere a assinatura (Signature) do eSocial do evento, tomado como documento à parte, com a chave do KeyInfo; evento sem assinatura passa
+static bool Assinado(XElement evento)
+{
+    var documento = new XmlDocument { PreserveWhitespace = true };
+    documento.LoadXml(new XElement(evento.Elements().First()).ToString(SaveOptions.DisableFormatting));
+    XmlNodeList signature = documento.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl);
+    if (signature.Count == 0)
+        return true;
+    var assinatura = new SignedXml(documento);
+    assinatura.LoadXml((XmlElement)signature[0]);
+    return assinatura.CheckSignature();
 }
 
 static IEnumerable<XElement> Find(XElement root, string localName) => root.Descendants().Where(element => element.Name.LocalName == localName);

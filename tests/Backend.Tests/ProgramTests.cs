@@ -7,7 +7,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
 using System.Threading;
+using System.Xml;
 using System.Xml.Linq;
 using Xunit;
 
@@ -56,10 +58,27 @@ public class ProgramTests : IClassFixture<StandIn>
         + "<EnviarLoteEventos xmlns=\"http://www.esocial.gov.br/servicos/empregador/lote/eventos/envio/v1_1_0\"><loteEventos>"
         + "<eSocial xmlns=\"http://www.esocial.gov.br/schema/lote/eventos/envio/v1_1_1\"><envioLoteEventos grupo=\"1\">"
         + "<ideEmpregador><tpInsc>1</tpInsc><nrInsc>12345678</nrInsc></ideEmpregador><ideTransmissor><tpInsc>1</tpInsc><nrInsc>12345678000195</nrInsc></ideTransmissor>"
-        + "<eventos>" + string.Concat(Ids.Select(id => $"<evento Id=\"{id}\"><eSocial /></evento>")) + "</eventos>"
+        + "<eventos>" + string.Concat(Ids.Select(Assinado)) + "</eventos>"
         + "</envioLoteEventos></eSocial></loteEventos></EnviarLoteEventos></soapenv:Body></soapenv:Envelope>";
 
     readonly StandIn standIn;
+
+    // Evento como o assinador o grava: endentado, com a assinatura (Reference URI="") sobre o seu eSocial
+    static string Assinado(string id)
+    {
+        var evento = new XmlDocument { PreserveWhitespace = true };
+        evento.LoadXml($"<eSocial xmlns=\"http://www.esocial.gov.br/schema/evt/evtInfoEmpregador/v_S_01_02_00\">\n  <evtInfoEmpregador Id=\"{id}\">\n    <ideEvento><tpAmb>1</tpAmb></ideEvento>\n  </evtInfoEmpregador>\n</eSocial>");
+        using RSA key = RSA.Create(2048);
+        var assinatura = new SignedXml(evento) { SigningKey = key };
+        var reference = new Reference("") { DigestMethod = SignedXml.XmlDsigSHA256Url };
+        reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
+        reference.AddTransform(new XmlDsigC14NTransform());
+        assinatura.AddReference(reference);
+        assinatura.KeyInfo.AddClause(new RSAKeyValue(key));
+        assinatura.ComputeSignature();
+        evento.DocumentElement.AppendChild(evento.ImportNode(assinatura.GetXml(), true));
+        return $"<evento Id=\"{id}\">{evento.OuterXml}</evento>";
+    }
 
     public ProgramTests(StandIn standIn) => this.standIn = standIn;
 

@@ -34,8 +34,8 @@ class Program
         HttpWebRequest request = CreateWebRequest();
         
         XmlDocument soapEnvelopeXml = new XmlDocument();
-        soapEnvelopeXml.Load("SOAP_request.xml");
         soapEnvelopeXml.PreserveWhitespace = true;
+        soapEnvelopeXml.Load("SOAP_request.xml");
  		try { 
 	   		        		File.Delete("SOAP_response.xml");
 	            
