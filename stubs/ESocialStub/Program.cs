@@ -144,8 +144,8 @@ async Task Answer(HttpContext context, Func<XElement, (string, XElement)> operat
     retorno.Add(Status(r, "201", "Lote processado com sucesso."), new XElement(r + "dadosRecepcaoLote", new XElement(r + "protocoloEnvio", protocolo)),
         new XElement(r + "retornoEventos", eventos.Select(evento => new XElement(r + "evento", new XAttribute("Id", evento.Id),
             new XElement(r + "retornoEvento", evento.Recibo == null
-                ? new XElement(r + "processamento", new XElement(r + "cdResposta", "401"), new XElement(r + "descResposta", "Assinatura do evento inválida."))
-                : new XElement(r + "processamento", new XElement(r + "cdResposta", "201")), evento.Recibo == null ? null : new XElement(r + "recibo", new XElement(r + "nrRecibo", evento.Recibo)))))));
+                ? (object)new XElement(r + "processamento", new XElement(r + "cdResposta", "401"), new XElement(r + "descResposta", "Assinatura do evento inválida."))
+                : new object[] { new XElement(r + "processamento", new XElement(r + "cdResposta", "201")), new XElement(r + "recibo", new XElement(r + "nrRecibo", evento.Recibo)) })))));
     return ("201", retorno);
 }
 
