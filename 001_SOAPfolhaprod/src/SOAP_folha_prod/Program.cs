@@ -66,8 +66,8 @@ class Program
     	
     			ServicePointManager.SecurityProtocol =  SecurityProtocolType.Tls12;
 
-        string url1 ="https://webservices.envio.esocial.gov.br/servicos/empregador/enviarloteeventos/WsEnviarLoteEventos.svc";
-        HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(url1);
+        string url ="https://webservices.envio.esocial.gov.br/servicos/empregador/enviarloteeventos/WsEnviarLoteEventos.svc";
+        HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(url);
         webRequest.Headers.Add("SOAPAction","http://www.esocial.gov.br/servicos/empregador/lote/eventos/envio/v1_1_0/ServicoEnviarLoteEventos/EnviarLoteEventos");
 	        webRequest.ContentType = "text/xml;charset=\"utf-8\"";
 	        webRequest.Accept = "text/xml";
